@@ -13,6 +13,14 @@ public class LicenseDto
     public DateTime? StartsAt { get; set; }
     public DateTime? ExpiresAt { get; set; }
 }
+public class ContactDto
+{
+    public string? Id { get; set; }
+}
+public class ConversationDto
+{
+    public string? Id { get; set; }
+}
 public class ReactionGroupDto
 {
     /// <summary>
