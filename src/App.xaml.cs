@@ -9,6 +9,8 @@ public partial class App : Application
 
     protected override void OnStartup(StartupEventArgs e)
     {
+        // Velopack's hooks must run first, and UpdateManager needs the locator this sets.
+        Velopack.VelopackApp.Build().Run();
         base.OnStartup(e);
         // Fire-and-forget, so startup does not wait. All failures are caught inside.
         _ = CheckForUpdatesAsync();
